@@ -326,19 +326,20 @@ namespace Redirect
 
 		/// <summary>
 		/// May be called from proxy threads; Invoke marshals the append to the UI thread, and the
-		/// lock orders it against the clear and copy actions.
+		/// lock, taken there, orders it against the clear and copy actions without holding it
+		/// while waiting on that thread.
 		/// </summary>
 		public void AddText(string text)
 		{
-			lock(Lock)
+			Invoke((MethodInvoker)(() =>
 			{
-				Invoke((MethodInvoker)(() =>
+				lock(Lock)
 				{
 					textBox.AppendText(text + System.Environment.NewLine);
 					// Moves the caret to the end so the newest line stays in view.
 					textBox.SelectionStart = textBox.Text.Length;
-				}));
-			}
+				}
+			}));
 		}
 
 		public void ShowOnTop()

@@ -101,8 +101,15 @@ namespace Redirect.Tests
 			Assert.Equal("Copied all text", Tool(form, "Copy all text"));
 			Assert.Equal(Log(form), Clipboard(form));
 
-			form.Invoke((MethodInvoker)Item(form, "Clear all text").PerformClick);
-			Assert.Equal("", Log(form));
+			// A request logged while a Tools action starts waits for it, and neither blocks the other.
+			IAsyncResult clear = form.BeginInvoke((MethodInvoker)(() =>
+			{
+				new Thread(() => form.AddText("late")) { IsBackground = true }.Start();
+				Thread.Sleep(500);
+				Item(form, "Clear all text").PerformClick();
+			}));
+			Assert.True(clear.AsyncWaitHandle.WaitOne(5000));
+			Assert.Equal("late" + NL, Log(form));
 			form.Invoke((MethodInvoker)Item(form, "Always on top").PerformClick);
 			Assert.True(Item(form, "Always on top").Checked && form.TopMost);
 		}
