@@ -44,8 +44,7 @@ namespace Redirect
 				int errorCode;
 				// Turns the system proxy off with a loopback bypass list; runs before the mutex
 				// check, so it works while another copy is open.
-				bool resetShowMessage = ProxyMethods.SetProxySettings(false, null, "<-loopback>", null, true, out errorCode);
-				if(!resetShowMessage)
+				if(!ProxyMethods.SetProxySettings(false, null, "<-loopback>", null, true, out errorCode))
 				{
 					MessageBox.Show("Could not clear system proxy settings. You will need to change settings manually. Error code: " + errorCode, "Error",
 						MessageBoxButtons.OK, MessageBoxIcon.Error);
