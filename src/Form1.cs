@@ -210,10 +210,10 @@ namespace Redirect
 				// final before the message is shown.
 				Invoke((MethodInvoker)(() =>
 				{
-					string[] s = textBox.Text.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+					string[] lines = textBox.Text.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
 					string url = "";
 					int index;
-					foreach(string line in s)
+					foreach(string line in lines)
 					{
 						index = line.ToLower().IndexOf("http://");
 						if(index != -1)
@@ -243,10 +243,10 @@ namespace Redirect
 			{
 				Invoke((MethodInvoker)(() =>
 				{
-					string[] s = textBox.Text.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+					string[] lines = textBox.Text.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
 					string url = "";
 					int index;
-					foreach(string line in s)
+					foreach(string line in lines)
 					{
 						// Relies on failed requests being logged with a line that starts with
 						// "(404".
